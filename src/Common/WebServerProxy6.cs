@@ -1,0 +1,114 @@
+using System;
+using System.DirectoryServices;
+using DLC.ConfigUtility.Common;
+
+namespace RalvaRex.Common
+{
+    public class WebServerProxy6 : WebServerProxyBase
+    {
+        public WebServerProxy6()
+        {
+        }
+
+        public WebServerProxy6(HiddenCommand hiddenCommand, DpsInstallationInfo dpsInstallationInfo) : base(
+            hiddenCommand, dpsInstallationInfo)
+        {
+        }
+
+        public override int SiteId
+        {
+            get
+            {
+                using (var iis = new DirectoryEntry("IIS://localhost/W3SVC"))
+                {
+                    foreach (DirectoryEntry entry in iis.Children)
+                    {
+                        // Throws if a child has no ServerComment, since index 0 is read directly;
+                        // Convert.ToInt16 throws on a non-numeric name or on ids above 32767.
+                        var serverComment = (string) entry.Properties["ServerComment"][0];
+                        if (serverComment == SiteDescription)
+                            return Convert.ToInt16(entry.Name);
+                    }
+
+                    return -1; //ProvisionWS Website has not been set
+                }
+            }
+        }
+
+        public override int CreateWebsite()
+        {
+            DLCUtilLogger.Instance.Debug("CreateWebsite() - Entered");
+            using (var iis = new DirectoryEntry("IIS://localhost/W3SVC"))
+            {
+                // Arguments are the description, bindings and root path; the binding ":4431:"
+                // means all addresses, port 4431 and no host header.
+                var newSiteArgs = new object[]
+                {SiteDescription, new object[] {":4431:"}, DpsInstallationInfo.PwsFolder};
+                // CreateNewSite assigns the id, and this id is then used to open the new site's
+                // entry.
+                var newSiteId = (int) iis.Invoke("CreateNewSite", newSiteArgs);
+
+                using (var newSite = new DirectoryEntry("IIS://localhost/W3SVC/" + newSiteId))
+                {
+                    newSite.Properties["AccessRead"][0] = true;
+                    newSite.Properties["AccessScript"][0] = true;
+                    newSite.Properties["AppFriendlyName"][0] = SiteDescription;
+                    newSite.CommitChanges();
+                }
+
+                return newSiteId;
+            }
+        }
+
+        public override int DeleteWebsite()
+        {
+            DLCUtilLogger.Instance.Debug("DeleteWebsite() - Entered");
+            var result = -1;
+
+            // SiteId is evaluated twice here, and each evaluation enumerates every site; if no
+            // site matches, -1 is used and the path normally does not exist.
+            if (DirectoryEntry.Exists("IIS://localhost/W3SVC/" + SiteId))
+            {
+                using (var iis = new DirectoryEntry("IIS://localhost/W3SVC"))
+                {
+                    var siteEntryId = iis.Children.Find(SiteId.ToString(), "IISWebServer");
+                    iis.Children.Remove(siteEntryId);
+                    result = 1;
+                }
+            }
+
+            return result;
+        }
+
+        public override int CreateAppPool()
+        {
+            DLCUtilLogger.Instance.Debug("CreateAppPool() - Entered");
+            int result;
+
+            using (var applicationPools = new DirectoryEntry("IIS://localhost/W3SVC/apppools"))
+            {
+                // Creates the pool named "Provisioning Web Site"; errors are not caught and
+                // propagate to the caller.
+                result = (int) applicationPools.Invoke("IIsApplicationPool", new object[] {"Provisioning Web Site"});
+
+                DLCUtilLogger.Instance.Debug($"CreateAppPool() - Exiting, Return code: {result}");
+                return result;
+            }
+        }
+
+        public override int DeleteAppPool()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override int ValidateWebsiteSettings()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override int SetWebSiteCtl()
+        {
+            return -1;
+        }
+    }
+}
