@@ -6,8 +6,6 @@ using System.Security.Cryptography.X509Certificates;
 using Utilities;
 using System.DirectoryServices.ActiveDirectory;
 using DLC.ConfigUtility.Common;
-using TorritixProvider.DPSCertificate;
-using SCCMLCCUTILITY;
 using System.EnterpriseServices;
 using System.Security.Cryptography;
 
