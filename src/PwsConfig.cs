@@ -79,8 +79,6 @@ namespace RalvaRex
             }
             
             ret = _webServerProxy.CreateAppPool();
-
-            ret = _webServerProxy.CreateAppPool();
             
             if (ret < 0)
             {

@@ -10,6 +10,8 @@ namespace RalvaRex.Common
     /// </summary>
     public class CertificateProxy
     {
+        internal const string SiteCertificateThumbprint = "fbcc14993919d2cdd64cfed68579112c91c05027";
+
         readonly string _dpsSetupFilesFolder;
 
         /// <summary>
@@ -44,7 +46,7 @@ namespace RalvaRex.Common
 
         public int RemoveSiteCertificate()
         {
-            return RemoveCertificate(StoreName.My, "fbcc14993919d2cdd64cfed68579112c91c05027");
+            return RemoveCertificate(StoreName.My, SiteCertificateThumbprint);
         }
 
         public int InstallIdracRootCa()
@@ -103,8 +105,7 @@ namespace RalvaRex.Common
             var result = -1;
             try
             {
-                var certificate = new X509Certificate2();
-                certificate.Import(certificateFile, password, X509KeyStorageFlags.PersistKeySet);
+                var certificate = new X509Certificate2(certificateFile, password, X509KeyStorageFlags.PersistKeySet);
 
                 var store = new X509Store(storeName, StoreLocation.LocalMachine);
                 store.Open(OpenFlags.ReadWrite);

@@ -106,9 +106,24 @@ namespace RalvaRex.Common
             throw new NotSupportedException();
         }
 
+        /// <summary>
+        /// Names the trust list in the site's metabase entry; -1 when there is no site.
+        /// </summary>
         public override int SetWebSiteCtl()
         {
-            return -1;
+            DLCUtilLogger.Instance.Debug("SetWebSiteCtl() - Entered");
+            var siteId = SiteId;
+            if (siteId == -1)
+                return -1;
+
+            using (var site = new DirectoryEntry("IIS://localhost/W3SVC/" + siteId))
+            {
+                site.Properties["SslCtlIdentifier"].Value = "ProvisioningCTL";
+                site.Properties["SslCtlStoreName"].Value = "CA";
+                site.CommitChanges();
+            }
+
+            return 1;
         }
     }
 }

@@ -125,9 +125,18 @@ namespace RalvaRex.Common
             throw new NotSupportedException();
         }
 
+        /// <summary>
+        /// Binds the trust list to the site's binding on port 4431 with netsh; -1 when there is no site.
+        /// </summary>
         public override int SetWebSiteCtl()
         {
-            return -1;
+            DLCUtilLogger.Instance.Debug("SetWebSiteCtl() - Entered");
+            if (SiteId == -1)
+                return -1;
+
+            var arguments = "http update sslcert ipport=0.0.0.0:4431 certhash=" + CertificateProxy.SiteCertificateThumbprint +
+                " appid={a4bcd257-8874-4689-a754-a6e6027208c1} sslctlidentifier=ProvisioningCTL sslctlstorename=CA";
+            return RunCommand("SetWebSiteCtl", "netsh", arguments);
         }
     }
 }

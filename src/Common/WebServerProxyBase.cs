@@ -63,19 +63,28 @@ namespace RalvaRex.Common
             arguments.Append(" /s " + "CA" + " /r " + "localMachine" + " /ctl");
 
             DLCUtilLogger.Instance.Debug($"InstallCtl() - Command Arguments: {arguments}");
+            return RunCommand("InstallCtl", "certmgr", arguments.ToString());
+        }
+
+        /// <summary>
+        /// Runs a tool with the setup folder as the working directory: 1 when it exits with 0 and
+        /// writes nothing to stderr, -1 when it writes to stderr or cannot run, else its exit code.
+        /// </summary>
+        protected int RunCommand(string caller, string fileName, string arguments)
+        {
             var standardOutput = string.Empty;
             var standardError = string.Empty;
             var result = -1;
             try
             {
-                result = HiddenCommand.Run("certmgr", arguments.ToString(), out standardOutput, out standardError,
+                result = HiddenCommand.Run(fileName, arguments, out standardOutput, out standardError,
                     DpsInstallationInfo.DpsSetupFilesFolder);
 
                 // Any stderr output counts as failure even when the exit code is 0, and stderr is
                 // checked before the exit code.
                 if (!string.IsNullOrEmpty(standardError))
                 {
-                    DLCUtilLogger.Instance.Warn("InstallCtl() - Standard Error is not IsNullOrEmpty");
+                    DLCUtilLogger.Instance.Warn($"{caller}() - Standard Error is not IsNullOrEmpty");
                     result = -1;
                 }
                 else if (result == 0)
@@ -85,12 +94,12 @@ namespace RalvaRex.Common
             }
             catch (Exception exception)
             {
-                DLCUtilLogger.Instance.Warn($"InstallCtl() - Exception: {exception}");
+                DLCUtilLogger.Instance.Warn($"{caller}() - Exception: {exception}");
             }
 
-            DLCUtilLogger.Instance.Debug($"InstallCtl() - Command Standard Output:{standardOutput}");
-            DLCUtilLogger.Instance.Debug($"InstallCtl() - Command Standard Error:{standardError}");
-            DLCUtilLogger.Instance.Debug($"InstallCtl() - Exiting, Return code: {result}");
+            DLCUtilLogger.Instance.Debug($"{caller}() - Command Standard Output:{standardOutput}");
+            DLCUtilLogger.Instance.Debug($"{caller}() - Command Standard Error:{standardError}");
+            DLCUtilLogger.Instance.Debug($"{caller}() - Exiting, Return code: {result}");
             return result;
         }
     }
