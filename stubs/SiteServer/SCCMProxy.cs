@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security;
 
 namespace sccmutilities
@@ -48,17 +49,13 @@ namespace sccmutilities
             try
             {
                 var site = SiteData.Load();
-                foreach (var collection in SiteData.Instances(site, "SMS_Collection"))
-                {
-                    if (!Convert.ToString(collection["Name"]).Contains("Licens"))
-                        continue;
-                    if (!collection.Table.Columns.Contains("MembershipRule"))
-                        collection.Table.Columns.Add("MembershipRule");
-                    collection["MembershipRule"] = "select * from SMS_R_System where SMS_R_System.ResourceId in (select ResourceId from Dell_LicenseCredentials)";
-                    SiteData.Save(site);
-                    return string.Empty;
-                }
-                return "The licensing collection was not found.";
+                var collection = SiteData.Instances(site, "SMS_Collection").FirstOrDefault(row => Convert.ToString(row["Name"]).Contains("Licens"));
+                if (collection == null)
+                    return "The licensing collection was not found.";
+                SiteData.SetProperty(collection, "MembershipRule",
+                    "select * from SMS_R_System where SMS_R_System.ResourceId in (select ResourceId from Dell_LicenseCredentials)");
+                SiteData.Save(site);
+                return string.Empty;
             }
             catch (Exception exception)
             {

@@ -31,8 +31,9 @@ namespace sccmutilities
         public static DataSet Load()
         {
             var site = new DataSet("site");
-            if (File.Exists(FilePath))
-                site.ReadXml(FilePath);
+            var filePath = FilePath;
+            if (File.Exists(filePath))
+                site.ReadXml(filePath);
             return site;
         }
 
@@ -56,12 +57,18 @@ namespace sccmutilities
             var table = site.Tables.Contains(className) ? site.Tables[className] : site.Tables.Add(className);
             var row = table.NewRow();
             foreach (var property in properties)
-            {
-                if (!table.Columns.Contains(property.Key))
-                    table.Columns.Add(property.Key);
-                row[property.Key] = property.Value;
-            }
+                SetProperty(row, property.Key, property.Value);
             table.Rows.Add(row);
+        }
+
+        /// <summary>
+        /// Sets a property of an instance, adding it to the class when the class lacks it.
+        /// </summary>
+        public static void SetProperty(DataRow instance, string property, string value)
+        {
+            if (!instance.Table.Columns.Contains(property))
+                instance.Table.Columns.Add(property);
+            instance[property] = value;
         }
 
         public static void DropClass(DataSet site, string className)
