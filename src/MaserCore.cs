@@ -83,9 +83,9 @@ namespace RalvaRex
         /// <returns></returns>
         public bool validateSCCMUserName(string uname)
         {
-            // Accepts 1 to 21 letters or digits 1-9. The digit 0 and every punctuation character
-            // are rejected. A null uname throws.
-            string pattern = "^[A-Za-z1-9]{1,21}$";
+            // Accepts 1 to 21 letters or digits. Every punctuation character is rejected. A null
+            // uname throws.
+            string pattern = "^[A-Za-z0-9]{1,21}$";
             bool isMatch = Regex.IsMatch(uname, pattern);
             return isMatch;
         }
@@ -484,9 +484,8 @@ namespace RalvaRex
                     //{'Major': 6, 'Minor': 1} = Windows 2008 R2
                     if (os.Version.Major >= 6)
                     {
-                        // Major and minor are tested one after the other, so version 7.0 fails the
-                        // minor test and gets no app-pool rule, while 6.1 and 10.1 do.
-                        if (os.Version.Minor >= 1)
+                        // 6.1 and every later version, such as 10.0, get the app-pool rule.
+                        if (os.Version.Major > 6 || os.Version.Minor >= 1)
                         {
                             foreach (string rule in new[] { @"IIS Apppool\Provisioning Web Site" })
                             {
@@ -840,10 +839,9 @@ namespace RalvaRex
                                 {
                                     // Properties are keyed by name and cleared after each
                                     // instance, so one instance must not repeat a property name or
-                                    // Add throws. A null property value throws on ToString, and
-                                    // the catch then ends the copy for every remaining provider
-                                    // and class.
-                                    properties.Add(pd.Name.ToString(), new KeyValuePair<string, CimType>(mgmtObjectInstance[pd.Name].ToString(), pd.Type));
+                                    // Add throws. A property whose value is null is left unset.
+                                    if (mgmtObjectInstance[pd.Name] != null)
+                                        properties.Add(pd.Name.ToString(), new KeyValuePair<string, CimType>(mgmtObjectInstance[pd.Name].ToString(), pd.Type));
                                 }
                                 DLCUtilLogger.Instance.WriteServerDebug(string.Empty, "BackUpRestoreWMIClass() - Create Instance():" + wmiClassInstance);
                                 dlcwmiConn = new DLCIWMIConnector(siteServer);
@@ -857,11 +855,12 @@ namespace RalvaRex
             catch (Exception e)
             {
                 DLCUtilLogger.Instance.WriteServerDebug(string.Empty, "BackUpRestoreWMIClass() - Exception:" + e);
+                // The classes are kept when the copy stopped early, so no data is lost.
+                return;
             }
 
-            // These classes are deleted after the copy loop has run, even when it stopped early on
-            // an exception. Each class here except SMS_Dell_Credentials also appears in the copy
-            // list above.
+            // These classes are deleted once the copy loop has run through. Each class here except
+            // SMS_Dell_Credentials also appears in the copy list above.
             string[] wmiClassesToDelRestore = { "SMS_Dell_Credentials",
                                       "Dell_LicenseCredentials", 
                                       "SMS_Dell_DLCI_Share_Information", 

@@ -94,7 +94,7 @@ namespace Microsoft.Web.Administration
     }
 
     /// <summary>
-    /// Enumerates a copy of the child elements, so Remove works inside a loop over the collection.
+    /// Enumerating throws once the collection has changed since the enumeration began.
     /// </summary>
     public class ConfigurationElementCollection : ConfigurationElement, IEnumerable<ConfigurationElement>
     {
@@ -121,7 +121,15 @@ namespace Microsoft.Web.Administration
 
         public IEnumerator<ConfigurationElement> GetEnumerator()
         {
-            return Element.Elements().Select(child => new ConfigurationElement(child)).ToList().GetEnumerator();
+            var children = Element.Elements().ToList();
+            for (var index = 0; ; index++)
+            {
+                if (!children.SequenceEqual(Element.Elements()))
+                    throw new InvalidOperationException("The collection was changed while it was enumerated.");
+                if (index == children.Count)
+                    yield break;
+                yield return new ConfigurationElement(children[index]);
+            }
         }
 
         IEnumerator IEnumerable.GetEnumerator()

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using RalvaRex;
 using RalvaRex.Common;
 using Xunit;
@@ -94,6 +95,8 @@ namespace Tests
             Assert.Equal("err\n", error);
             Assert.Equal(-1, command.Run("sh", "-c \"exit 0\"", out output, out error, Path.Combine(_machine.Folder, "missing")));
             Assert.Equal(-1, command.Run("sh", "", out output, out error, _machine.Folder));
+            var flood = Task.Run(() => command.Run("sh", "-c \"head -c 100000 /dev/zero >&2\"", out _, out _, _machine.Folder));
+            Assert.True(flood.Wait(10000) && flood.Result == 0);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
@@ -21,7 +22,7 @@ namespace Tests
                 File.Copy(file, Path.Combine(_setup, Path.GetFileName(file)));
             _machine.Write("Dell/Setup/ProvisioningCTL.stl", "trust list");
             _machine.Write("config/applicationHost.config",
-                "<configuration><system.applicationHost><sites><site name=\"1\" ServerComment=\"ProvisionWS\" /></sites></system.applicationHost></configuration>");
+                "<configuration><system.applicationHost><sites><site name=\"ProvisionWS\" id=\"1\" /></sites></system.applicationHost></configuration>");
             _machine.Set(@"Software\Dell\Provisioning Service\Setup", "SetupFiles", _setup);
             _machine.Set(Inet, "InstallPath", _machine.Folder);
             Environment.SetEnvironmentVariable("CERTMGR_STORES", Path.Combine(_machine.Folder, "certmgr"));
@@ -79,8 +80,23 @@ namespace Tests
             Assert.False(new PwsConfig().Install());
             Assert.False(TakeFromStore(StoreName.Root, Thumbprint("ServerRootCA.pem")));
 
+            // A tool that fails with no error output fails its step too.
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "certs", "RootCA.pem"), Path.Combine(_setup, "RootCA.pem"));
+            var certmgr = _machine.Write("bin/certmgr", "#!/bin/sh\nexit 1\n");
+            Process.Start("chmod", "+x " + certmgr).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(certmgr) + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Assert.False(new PwsConfig().Install());
+            Assert.DoesNotContain("Provisioning Web Site", File.ReadAllText(Path.Combine(_machine.Folder, "config", "applicationHost.config")));
+
             _machine.Set(Inet, "MajorVersion", 5);
             Assert.Throws<NotSupportedException>(() => new PwsConfig());
+        }
+
+        [Fact]
+        public void DeletingTheWebsiteRemovesIt()
+        {
+            Assert.Equal(1, new WebServerProxy7().DeleteWebsite());
+            Assert.DoesNotContain("ProvisionWS", File.ReadAllText(Path.Combine(_machine.Folder, "config", "applicationHost.config")));
         }
 
         [Fact]

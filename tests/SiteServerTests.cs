@@ -108,17 +108,20 @@ namespace Tests
         }
 
         [Fact]
-        public void BackUpRestoreDropsTheRestoredClasses()
+        public void BackUpRestoreDropsTheRestoredClassesOnlyAfterACompleteCopy()
         {
-            _machine.Write("site.xml", @"<site>
-  <SMS_ProviderLocation><Machine>SRV1</Machine><NamespacePath>\\SRV1\root\sms\site_ABC</NamespacePath></SMS_ProviderLocation>
-  <Dell_LicenseCredentials><UserName>admin</UserName></Dell_LicenseCredentials>
+            const string classes = @"<Dell_LicenseCredentials><UserName>admin</UserName></Dell_LicenseCredentials>
   <SMS_Dell_Tasks_Information><Name>task</Name></SMS_Dell_Tasks_Information>
-  <SMS_Dell_DLCI_FTPDownload_Share_Information><Name>share</Name></SMS_Dell_DLCI_FTPDownload_Share_Information>
-</site>");
+  <SMS_Dell_DLCI_FTPDownload_Share_Information><Name>share</Name></SMS_Dell_DLCI_FTPDownload_Share_Information>";
+            _machine.Write("site.xml", "<site>" + classes + "</site>");
             _core.BackUpRestoreWMIClass();
-            Assert.Equal(new[] { "SMS_ProviderLocation", "SMS_Dell_DLCI_FTPDownload_Share_Information" },
+            Assert.Equal(new[] { "SMS_Dell_DLCI_FTPDownload_Share_Information" },
                 _machine.Site().Tables.Cast<DataTable>().Select(table => table.TableName));
+
+            // A provider's WMI is read on Windows only, so here its copy stops and nothing is dropped.
+            _machine.Write("site.xml", "<site><SMS_ProviderLocation><Machine>SRV1</Machine></SMS_ProviderLocation>" + classes + "</site>");
+            _core.BackUpRestoreWMIClass();
+            Assert.Equal(4, _machine.Site().Tables.Count);
         }
 
         [Fact]

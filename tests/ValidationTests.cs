@@ -10,11 +10,10 @@ namespace Tests
         readonly MaserCore _core = new MaserCore();
 
         [Fact]
-        public void UserNameTakesOneTo21LettersOrDigitsOneToNine()
+        public void UserNameTakesOneTo21LettersOrDigits()
         {
-            Assert.True(_core.validateSCCMUserName("admin1"));
+            Assert.True(_core.validateSCCMUserName("admin10"));
             Assert.True(_core.validateSCCMUserName(new string('a', 21)));
-            Assert.False(_core.validateSCCMUserName("admin0"));
             Assert.False(_core.validateSCCMUserName(new string('a', 22)));
             Assert.False(_core.validateSCCMUserName("ad.min"));
             Assert.False(_core.validateSCCMUserName(""));

@@ -51,12 +51,14 @@ namespace RalvaRex.Common
                             if (process != null)
                             {
                                 // Both streams are read to the end before the wait, so the 2
-                                // second limit counts only after the output has closed.
+                                // second limit counts only after the output has closed. Standard
+                                // error is read alongside, so a full error pipe cannot stall the tool.
+                                StreamReader error = process.StandardError;
+                                var errorsRead = error.ReadToEndAsync();
+
                                 StreamReader stream = process.StandardOutput;
                                 string output = stream.ReadToEnd();
-
-                                StreamReader error = process.StandardError;
-                                string errors = error.ReadToEnd();
+                                string errors = errorsRead.Result;
 
                                 process.WaitForExit(2000); // wait for the process exits
 

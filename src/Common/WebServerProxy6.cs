@@ -23,11 +23,10 @@ namespace RalvaRex.Common
                 {
                     foreach (DirectoryEntry entry in iis.Children)
                     {
-                        // Throws if a child has no ServerComment, since index 0 is read directly;
-                        // Convert.ToInt16 throws on a non-numeric name or on ids above 32767.
-                        var serverComment = (string) entry.Properties["ServerComment"][0];
+                        // Children without a ServerComment, such as the pools, read as null.
+                        var serverComment = (string) entry.Properties["ServerComment"].Value;
                         if (serverComment == SiteDescription)
-                            return Convert.ToInt16(entry.Name);
+                            return Convert.ToInt32(entry.Name);
                     }
 
                     return -1; //ProvisionWS Website has not been set
@@ -89,7 +88,9 @@ namespace RalvaRex.Common
             {
                 // Creates the pool named "Provisioning Web Site"; errors are not caught and
                 // propagate to the caller.
-                result = (int) applicationPools.Invoke("IIsApplicationPool", new object[] {"Provisioning Web Site"});
+                using (var applicationPool = applicationPools.Children.Add("Provisioning Web Site", "IIsApplicationPool"))
+                    applicationPool.CommitChanges();
+                result = 1;
 
                 DLCUtilLogger.Instance.Debug($"CreateAppPool() - Exiting, Return code: {result}");
                 return result;

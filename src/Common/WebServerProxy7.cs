@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using DLC.ConfigUtility.Common;
 using Microsoft.Web.Administration;
 
@@ -30,10 +31,9 @@ namespace RalvaRex.Common
                     var sitesCollection = sitesSection.GetCollection();
                     foreach (var siteConfigurationElement in sitesCollection)
                     {
-                        // Looks up the site by a "ServerComment" attribute in
-                        // applicationHost.config rather than by the site name.
-                        if ((string) siteConfigurationElement["ServerComment"] == SiteDescription)
-                            return Convert.ToInt16((object) siteConfigurationElement["name"]);
+                        // Looks up the site by its name in applicationHost.config and returns its id.
+                        if ((string) siteConfigurationElement["name"] == SiteDescription)
+                            return Convert.ToInt32(siteConfigurationElement["id"]);
                     }
                     // This commit runs only when no site matched; the early return inside the loop
                     // skips it.
@@ -59,11 +59,12 @@ namespace RalvaRex.Common
                     var configuration = serverManager.GetApplicationHostConfiguration();
                     var sitesSection = configuration.GetSection("system.applicationHost/sites");
                     var sitesCollection = sitesSection.GetCollection();
-                    foreach (var siteConfigurationElement in sitesCollection)
+                    // A copy is enumerated, since the loop removes from the collection.
+                    foreach (var siteConfigurationElement in sitesCollection.ToList())
                     {
                         // SiteId is re-evaluated on every iteration and opens a separate
                         // ServerManager each time.
-                        if ((string) siteConfigurationElement["name"] == SiteId.ToString())
+                        if (Convert.ToInt32(siteConfigurationElement["id"]) == SiteId)
                             sitesCollection.Remove(siteConfigurationElement);
                     }
                     serverManager.CommitChanges();

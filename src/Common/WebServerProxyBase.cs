@@ -68,7 +68,7 @@ namespace RalvaRex.Common
 
         /// <summary>
         /// Runs a tool with the setup folder as the working directory: 1 when it exits with 0 and
-        /// writes nothing to stderr, -1 when it writes to stderr or cannot run, else its exit code.
+        /// writes nothing to stderr, else -1.
         /// </summary>
         protected int RunCommand(string caller, string fileName, string arguments)
         {
@@ -87,9 +87,9 @@ namespace RalvaRex.Common
                     DLCUtilLogger.Instance.Warn($"{caller}() - Standard Error is not IsNullOrEmpty");
                     result = -1;
                 }
-                else if (result == 0)
+                else
                 {
-                    result = 1;
+                    result = result == 0 ? 1 : -1;
                 }
             }
             catch (Exception exception)
