@@ -14,6 +14,7 @@ namespace Tests
         const string Inet = @"Software\Microsoft\InetStp";
         readonly Machine _machine = new Machine();
         readonly string _setup;
+        readonly string _config;
 
         public PwsTests()
         {
@@ -21,7 +22,7 @@ namespace Tests
             foreach (var file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "certs")))
                 File.Copy(file, Path.Combine(_setup, Path.GetFileName(file)));
             _machine.Write("Dell/Setup/ProvisioningCTL.stl", "trust list");
-            _machine.Write("config/applicationHost.config",
+            _config = _machine.Write("config/applicationHost.config",
                 "<configuration><system.applicationHost><sites><site name=\"ProvisionWS\" id=\"1\" /></sites></system.applicationHost></configuration>");
             _machine.Set(@"Software\Dell\Provisioning Service\Setup", "SetupFiles", _setup);
             _machine.Set(Inet, "InstallPath", _machine.Folder);
@@ -64,7 +65,7 @@ namespace Tests
             Assert.True(TakeFromStore(StoreName.Root, Thumbprint("ServerRootCA.pem")));
             Assert.True(TakeFromStore(StoreName.My, Thumbprint("PS2.pfx")));
             Assert.True(File.Exists(Path.Combine(_machine.Folder, "certmgr", "localMachine", "CA", "ProvisioningCTL.stl")));
-            Assert.Contains("<add name=\"Provisioning Web Site\"", File.ReadAllText(Path.Combine(_machine.Folder, "config", "applicationHost.config")));
+            Assert.Contains("<add name=\"Provisioning Web Site\"", File.ReadAllText(_config));
             var binding = Path.Combine(_machine.Folder, "netsh", "0.0.0.0_4431");
             Assert.Equal(bindsTrustList, File.Exists(binding));
             if (bindsTrustList)
@@ -86,7 +87,7 @@ namespace Tests
             Process.Start("chmod", "+x " + certmgr).WaitForExit();
             Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(certmgr) + ":" + Environment.GetEnvironmentVariable("PATH"));
             Assert.False(new PwsConfig().Install());
-            Assert.DoesNotContain("Provisioning Web Site", File.ReadAllText(Path.Combine(_machine.Folder, "config", "applicationHost.config")));
+            Assert.DoesNotContain("Provisioning Web Site", File.ReadAllText(_config));
 
             _machine.Set(Inet, "MajorVersion", 5);
             Assert.Throws<NotSupportedException>(() => new PwsConfig());
@@ -96,7 +97,7 @@ namespace Tests
         public void DeletingTheWebsiteRemovesIt()
         {
             Assert.Equal(1, new WebServerProxy7().DeleteWebsite());
-            Assert.DoesNotContain("ProvisionWS", File.ReadAllText(Path.Combine(_machine.Folder, "config", "applicationHost.config")));
+            Assert.DoesNotContain("ProvisionWS", File.ReadAllText(_config));
         }
 
         [Fact]
