@@ -605,14 +605,12 @@ namespace RalvaRex
 
         public void CreateDummyiDRACDDR()
         {
-            sccmutilities.SCCMProxy CreateDummyiDRACDDR = new SCCMProxy();
-            CreateDummyiDRACDDR.CreateNewDummyiDRACDDR();
+            new SCCMProxy().CreateNewDummyiDRACDDR();
         }
 
         public string UpdateLicensingDetailsOnUpgrade()
         {
-            string UpdateLicensingDetailsOnUpgrade = sccmutilities.SCCMProxy.UpdateCollectionMembershipRuleForLicensing();
-            return UpdateLicensingDetailsOnUpgrade;
+            return SCCMProxy.UpdateCollectionMembershipRuleForLicensing();
         }
 
         public string BackupWMIData(string filePath)
@@ -620,7 +618,7 @@ namespace RalvaRex
             try
             {
                 DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "Path to the Backup File: ", filePath);
-                WMIDataManagement sccmWMIData = new global::sccmutilities.WMIDataManagement();
+                WMIDataManagement sccmWMIData = new WMIDataManagement();
                 sccmWMIData.BackupWMIData(filePath);
             }
             catch (Exception exp)
@@ -637,7 +635,7 @@ namespace RalvaRex
             try
             {
                 DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "Path to the Backup File: ", filePath);
-                WMIDataManagement sccmWMIData = new global::sccmutilities.WMIDataManagement();
+                WMIDataManagement sccmWMIData = new WMIDataManagement();
                 sccmWMIData.RestoreWMIData(filePath);
             }
             catch (Exception exp)
@@ -783,8 +781,7 @@ namespace RalvaRex
         public int CountFaultySMSProvider()
         {
             SccmObjectInstaller importer = new SccmObjectInstaller();
-            int isValid = importer.CountFaultySMSProvider();
-            return isValid;
+            return importer.CountFaultySMSProvider();
         }
 
         public void DeleteDellWMIClasses(string projectName)
