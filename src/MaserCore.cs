@@ -261,8 +261,8 @@ namespace RalvaRex
                 // '#' in the path is taken as a directory separator and mapped to the platform
                 // separator before use.
                 ddrpath = ddrpath.Replace('#', Path.DirectorySeparatorChar);
-                sccmutilities.SCCMProxy pxy = new sccmutilities.SCCMProxy("", "", null);
-                pxy.CreateOobConfigObjectInfo("", "", false, ddrpath.Trim(), out errorString);
+                SCCMProxy sccmProxy = new SCCMProxy("", "", null);
+                sccmProxy.CreateOobConfigObjectInfo("", "", false, ddrpath.Trim(), out errorString);
 
                 // Any error text means failure. The method returns 99 on failure and 100 on
                 // success.
@@ -313,25 +313,25 @@ namespace RalvaRex
             {
 
                 char[] trimChars = new char[] { '\0' };
-                string auxhostname = hostname.Trim(trimChars).Trim();
+                string trimmedHostname = hostname.Trim(trimChars).Trim();
                 // The name is resolved to its canonical host name before the remote registry is
                 // read. Every exception, including a DNS failure, leaves the result empty.
-                IPHostEntry remoteHost = Dns.GetHostEntry(auxhostname);
-                string s = remoteHost.HostName;
-                RegistryKey key4 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\DELL\Provisioning Service\Repository");
+                IPHostEntry remoteHost = Dns.GetHostEntry(trimmedHostname);
+                string canonicalHostname = remoteHost.HostName;
+                RegistryKey repositoryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\DELL\Provisioning Service\Repository");
 
-                if (key4 != null)
+                if (repositoryKey != null)
                 {
-                    installPath = getInstallDirectory(s);
+                    installPath = getInstallDirectory(canonicalHostname);
                 }
                 else
                 {
                     // CreateSubKey creates this key on the local machine when it is missing. The
                     // install path is still read from the remote host.
-                    key4 = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\DELL\Provisioning Service\Repository");
-                    if (key4 != null)
+                    repositoryKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\DELL\Provisioning Service\Repository");
+                    if (repositoryKey != null)
                     {
-                        installPath = getInstallDirectory(s);
+                        installPath = getInstallDirectory(canonicalHostname);
                     }
                 }
 
@@ -365,33 +365,33 @@ namespace RalvaRex
             // Lookup order is ConfigMgr10, then its Wow6432Node copy, then ConfigMgr, then its
             // copy. The first key that exists wins, even when its value is missing, in which case
             // ToString throws.
-            RegistryKey key1 = hklmBase.OpenSubKey(@"SOFTWARE\Microsoft\ConfigMgr10\Setup");
+            RegistryKey setupKey = hklmBase.OpenSubKey(@"SOFTWARE\Microsoft\ConfigMgr10\Setup");
 
-            if (key1 != null)
+            if (setupKey != null)
             {
-                installDirectory = key1.GetValue("UI Installation Directory").ToString();
+                installDirectory = setupKey.GetValue("UI Installation Directory").ToString();
             }
             else
             {
-                key1 = hklmBase.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\ConfigMgr10\setup");
-                if (key1 != null)
+                setupKey = hklmBase.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\ConfigMgr10\setup");
+                if (setupKey != null)
                 {
-                    installDirectory = key1.GetValue("UI Installation Directory").ToString();
+                    installDirectory = setupKey.GetValue("UI Installation Directory").ToString();
                 }
                 else
                 {
-                    key1 = hklmBase.OpenSubKey(@"SOFTWARE\Microsoft\ConfigMgr\Setup");
-                    if (key1 != null)
+                    setupKey = hklmBase.OpenSubKey(@"SOFTWARE\Microsoft\ConfigMgr\Setup");
+                    if (setupKey != null)
                     {
-                        installDirectory = key1.GetValue("UI Installation Directory").ToString();
+                        installDirectory = setupKey.GetValue("UI Installation Directory").ToString();
                     }
                     else
                     {
-                        key1 = hklmBase.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\ConfigMgr\setup");
+                        setupKey = hklmBase.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\ConfigMgr\setup");
 
-                        if (key1 != null)
+                        if (setupKey != null)
                         {
-                            installDirectory = key1.GetValue("UI Installation Directory").ToString();
+                            installDirectory = setupKey.GetValue("UI Installation Directory").ToString();
                         }
                     }
                 }
@@ -404,36 +404,36 @@ namespace RalvaRex
         /// <returns></returns>
         public string setRegValues(string name)
         {
-            string strn = string.Empty;
+            string encrypted = string.Empty;
             char[] trimChars = new char[] { '\0' };
             try
             {
                 // Encrypts with machine scope, so any account on this machine can decrypt the
                 // value, but no other machine can. Any exception returns an empty string.
-                strn = DPAPI.DPAPI.Encrypt(name.Trim(trimChars).Trim(), DPAPI.DPAPI.KeyType.LocalMachine);                // Encrypt the data using DataProtectionScope.LocalMachine
+                encrypted = DPAPI.DPAPI.Encrypt(name.Trim(trimChars).Trim(), DPAPI.DPAPI.KeyType.LocalMachine);                // Encrypt the data using DataProtectionScope.LocalMachine
             }
             catch
             {
 
             }
 
-            return strn;
+            return encrypted;
         }
 
         public string DecryptRegValues(string name)
         {
-            string strn = string.Empty;
+            string decrypted = string.Empty;
             try
             {
                 // Failure returns an empty string, the same as an empty plaintext, so callers
                 // cannot tell the two apart.
-                strn = DPAPI.DPAPI.Decrypt(name);
+                decrypted = DPAPI.DPAPI.Decrypt(name);
             }
             catch
             {
 
             }
-            return strn;
+            return decrypted;
         }
 
         /// <summary>
@@ -470,12 +470,12 @@ namespace RalvaRex
                     var builtInUsers = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
                     // Removes every rule for the built-in Users group, both allow and deny.
                     rs.PurgeAccessRules(builtInUsers);
-                    foreach (var rule in new[] { new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
+                    foreach (var identity in new[] { new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
                     new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null)})
                     {
                         // ResetAccessRule replaces any existing rules for that identity with this
                         // one Full Control rule, so running this twice gives the same result.
-                        rs.ResetAccessRule(new RegistryAccessRule(rule,
+                        rs.ResetAccessRule(new RegistryAccessRule(identity,
                             RegistryRights.FullControl,
                             InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                             PropagationFlags.None,
@@ -487,12 +487,12 @@ namespace RalvaRex
                         // 6.1 and every later version, such as 10.0, get the app-pool rule.
                         if (os.Version.Major > 6 || os.Version.Minor >= 1)
                         {
-                            foreach (string rule in new[] { @"IIS Apppool\Provisioning Web Site" })
+                            foreach (string account in new[] { @"IIS Apppool\Provisioning Web Site" })
                             {
                                 // The app-pool account is given by name. If the name does not
                                 // resolve on this host, the exception is caught below and its
                                 // message is returned.
-                                rs.ResetAccessRule(new RegistryAccessRule(rule,
+                                rs.ResetAccessRule(new RegistryAccessRule(account,
                                     RegistryRights.FullControl,
                                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                                     PropagationFlags.None,
@@ -586,10 +586,10 @@ namespace RalvaRex
                 if (string.Compare(filePath.FileExtension, EXTENSION_XML, true) == 0)
                 {
                     string content = string.Empty;
-                    string line = System.IO.File.ReadAllText(filePath.FileInfo.FullName);
-                    if (line.Contains(searchString))
+                    string fileText = System.IO.File.ReadAllText(filePath.FileInfo.FullName);
+                    if (fileText.Contains(searchString))
                     {
-                        content = line.Replace(searchString, replacementString);
+                        content = fileText.Replace(searchString, replacementString);
                     }
 
                     // content stays empty when the placeholder is missing, so the file is not
@@ -877,20 +877,20 @@ namespace RalvaRex
             string collectionNameUnManagedOSUknown = Resource1.collectionNameUnManagedOSUknown;
 
             string errorString = string.Empty;
-            string ss = string.Empty;
+            string siteServer = string.Empty;
             string dbName = string.Empty;
             SecureString pwd = null;
-            string collectionID2Provision = string.Empty;
+            string collectionId = string.Empty;
 
             // The server, database and password are empty or null, so SCCMProxy must resolve its
             // own connection. errorString is overwritten by each call, and only the delete result
             // is logged.
-            collectionID2Provision = SCCMProxy.getCollectionIDFromCollName(ss, dbName, pwd, collectionNameUnManagedOSDeployed, out errorString);
-            SCCMProxy.deleteCollection(ss, dbName, pwd, collectionID2Provision, out errorString);
+            collectionId = SCCMProxy.getCollectionIDFromCollName(siteServer, dbName, pwd, collectionNameUnManagedOSDeployed, out errorString);
+            SCCMProxy.deleteCollection(siteServer, dbName, pwd, collectionId, out errorString);
             DLCUtilLogger.Instance.WriteServerDebug(string.Empty, "UnManagedOSDeployed() - :" + errorString);
 
-            collectionID2Provision = SCCMProxy.getCollectionIDFromCollName(ss, dbName, pwd, collectionNameUnManagedOSUknown, out errorString);
-            SCCMProxy.deleteCollection(ss, dbName, pwd, collectionID2Provision, out errorString);
+            collectionId = SCCMProxy.getCollectionIDFromCollName(siteServer, dbName, pwd, collectionNameUnManagedOSUknown, out errorString);
+            SCCMProxy.deleteCollection(siteServer, dbName, pwd, collectionId, out errorString);
             DLCUtilLogger.Instance.WriteServerDebug(string.Empty, "UnManagedOSUnknown() - :" + errorString);
 
             DLCUtilLogger.Instance.WriteServerDebug(string.Empty, "DeleteUnManagedCollectionUpgrade() - : END");
