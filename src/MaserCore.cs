@@ -838,7 +838,7 @@ namespace RalvaRex
                                     // instance, so one instance must not repeat a property name or
                                     // Add throws. A property whose value is null is left unset.
                                     if (mgmtObjectInstance[pd.Name] != null)
-                                        properties.Add(pd.Name.ToString(), new KeyValuePair<string, CimType>(mgmtObjectInstance[pd.Name].ToString(), pd.Type));
+                                        properties.Add(pd.Name, new KeyValuePair<string, CimType>(mgmtObjectInstance[pd.Name].ToString(), pd.Type));
                                 }
                                 DLCUtilLogger.Instance.WriteServerDebug(string.Empty, "BackUpRestoreWMIClass() - Create Instance():" + wmiClassInstance);
                                 dlcwmiConn = new DLCIWMIConnector(siteServer);

@@ -48,10 +48,9 @@ namespace RalvaRex.Common
                 var inetKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\InetStp");
                 if (inetKey != null)
                 {
-                    var obj = inetKey.GetValue("MajorVersion");
                     // Throws if the key exists but MajorVersion is absent or is not a DWORD; 6 is
                     // used only when the whole InetStp key is missing.
-                    majorVersion = (int) obj;
+                    majorVersion = (int) inetKey.GetValue("MajorVersion");
                 }
                 return majorVersion;
             }

@@ -23,13 +23,8 @@ namespace RalvaRex.Common
 
             try
             {
-                // copy the arguments to a temporal string to work
-                string tempArguments = string.Empty;
-
                 if (!string.IsNullOrEmpty(arguments) && !string.IsNullOrEmpty(fileName))
                 {
-                    tempArguments = string.Copy(arguments);
-
                     DirectoryPathAbsolute workDir = new DirectoryPathAbsolute(workingDirectory);
 
                     if (workDir.Exists)
@@ -37,7 +32,7 @@ namespace RalvaRex.Common
                         // initial configuration of the process
                         ProcessStartInfo psi = new ProcessStartInfo();
                         psi.FileName = fileName;
-                        psi.Arguments = tempArguments;
+                        psi.Arguments = arguments;
                         psi.RedirectStandardOutput = true;
                         psi.RedirectStandardError = true;
                         psi.CreateNoWindow = true;
